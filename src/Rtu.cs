@@ -1,0 +1,175 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Threading;
+using System.Windows.Threading;
+
+namespace Communication
+{
+    public class Rtu
+    {
+        public SerialPort _serialPort; 
+        public SerialInfo _serialInfo;
+        static Rtu _instance;
+        public Action<double, List<byte>> _parsing;
+        public Action<int> _receiveRateCall;
+        /// <summary>
+        /// 用于解析的数据帧
+        /// </summary>
+        public List<byte> _oneFrameByte = new List<byte>();
+        byte[] _frameRecvBuffer = new byte[1023]; //串口数据缓冲区
+        public Int32 _receiveCnt = 0;
+
+        /// <summary>
+        /// 接收帧计数
+        /// </summary>
+        public Int32 _frameReceiveAll = 0;
+        public Int32 _preFrameReceiveAll = 0;
+        /// <summary>
+        /// 帧接收速率
+        /// </summary>
+        public Int32 _frameReceiveRate = 0;
+        private Int32 recevCnt = 0;
+        DispatcherTimer timer;
+
+        private Thread revThread;
+        Rtu(SerialInfo _info)
+        {
+            _serialPort = new SerialPort();
+            _serialInfo = _info;
+            // A DispatcherTimer runs Tick on the dispatcher of the thread that built the instance,
+            // so GetInstance should be called from the UI thread.
+            timer = new DispatcherTimer();
+            timer.Tick += new EventHandler(Timer_Tick);
+            timer.Interval = new TimeSpan(0, 0, 1);
+        }
+
+      
+        void Timer_Tick(object sender, EventArgs e)
+        {
+            // Frames counted since the previous tick. With the one-second interval this is frames
+            // per second, for example 1200 total now minus 1100 before gives 100.
+            _frameReceiveRate = _frameReceiveAll - _preFrameReceiveAll;
+            _preFrameReceiveAll = _frameReceiveAll;
+            if(_receiveRateCall != null)
+            {
+                _receiveRateCall(_frameReceiveRate);
+            }
+        }
+        public static Rtu GetInstance(SerialInfo info)
+        {
+            // The instance is created on the first call only. Later calls return it and ignore
+            // their info argument.
+            if (_instance == null)
+            {
+                _instance = new Rtu(info);
+            }
+            return _instance;
+        }
+        /// <summary>
+        /// 连接控制器
+        /// </summary>
+        /// <returns>连接成功返回true，失败返回false</returns>
+        public bool Connect()
+        {
+            bool ret = true;
+            try
+            {
+                if (_serialPort.IsOpen)
+                {
+                    _serialPort.Close();
+                }
+                _serialPort.PortName  = _serialInfo.PortName;
+                _serialPort.BaudRate  = _serialInfo.Bauds;
+                _serialPort.DataBits  = _serialInfo.DataBit;
+                _serialPort.StopBits  = _serialInfo.StopBits;
+                _serialPort.Parity    = _serialInfo.Parity;
+                // A new reader thread is made on every Connect. Close should be called first so
+                // that two threads do not read the same port.
+                revThread             = new Thread(new ThreadStart(Readdata));
+                _serialPort.Open();
+                timer.Start();
+                revThread.IsBackground = true;
+                revThread.Start();
+            }
+            catch (Exception ex)
+            {
+                ret = false;
+            }
+            return ret;
+        }
+        private void Readdata()
+        {
+            Int32 len = 0;
+            while (true)
+            {
+                if (_serialPort.IsOpen && Convert.ToBoolean(_serialPort.BytesToRead))
+                {
+                    len = _serialPort.BytesToRead;
+                    if (len >= 1)
+                    {
+                        recevCnt += len;
+                        byte[] dataTmp = new byte[len];
+                        try
+                        {
+                            _serialPort.Read(dataTmp, 0, len);
+                            // A read is decoded only when it begins with 0xDA and has 0xEE at
+                            // index 5. Bytes after index 5 in the same read are dropped, and so is
+                            // a frame split across two reads.
+                            if (dataTmp.Length >= 6 && dataTmp[0] == 0xDA && dataTmp[5] == 0xEE)
+                            {
+                                byte[] dataTmp1 = new byte[4];
+                                dataTmp1[0] = dataTmp[4];
+                                dataTmp1[1] = dataTmp[3];
+                                dataTmp1[2] = dataTmp[2];
+                                dataTmp1[3] = dataTmp[1];
+                                // Bytes 1-4 are reversed into dataTmp1 before
+                                // BitConverter.ToInt32, so the frame carries the value most
+                                // significant byte first on a little-endian host. Example: raw 00
+                                // 01 00 00 gives 65536 / 65535.0, about 1.00002.
+                                double data = BitConverter.ToInt32(dataTmp1, 0) / 65535.0;
+                                if (_parsing != null)
+                                {
+
+                                    // _oneFrameByte is passed as it stands and cleared right after
+                                    // the callback, so a handler that needs its contents must copy
+                                    // them before returning.
+                                    _parsing(data, _oneFrameByte);
+                                }
+                                _frameReceiveAll++;
+                                _oneFrameByte.Clear();
+                            }
+                        }
+                        catch (TimeoutException)
+                        {
+
+                        }
+                        if (recevCnt > 30000)
+                        {
+                            recevCnt = 0;
+                        }
+                    }
+                }
+                // The short sleep keeps the polling loop from spinning while no data is waiting.
+                Thread.Sleep(2);
+            }
+        }
+        /// <summary>
+        /// 关闭控制器
+        /// </summary>
+        public void Close()
+        {
+            if (_serialPort.IsOpen)
+            {
+                _serialPort.Close();
+                timer.Stop();
+                _frameReceiveAll = 0;
+                _preFrameReceiveAll = 0;
+                // The counters are reset before the thread is aborted, so a frame that lands in
+                // between can still increment _frameReceiveAll.
+                revThread.Abort();
+            }
+        }
+    }
+}
