@@ -1,0 +1,39 @@
+/* Stand-in for a serial port's modem lines (DTR, RTS) on a pseudo-terminal, which has none.
+   Mono's SerialPort.Open reads and sets them with TIOCMGET and TIOCMSET, and a pseudo-terminal
+   answers ENOTTY. Preloaded (LD_PRELOAD), this ioctl calls the real one and, only when the device
+   refuses those two requests, keeps the lines in a variable and succeeds.
+   Build: cc -shared -fPIC -o stubs/modemlines.so stubs/modemlines.c -ldl */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdarg.h>
+#include <sys/ioctl.h>
+
+static int lines;
+
+int ioctl(int fd, unsigned long request, ...)
+{
+    static int (*real)(int, unsigned long, void *);
+    va_list args;
+    va_start(args, request);
+    void *arg = va_arg(args, void *);
+    va_end(args);
+    if (!real)
+    {
+        real = (int (*)(int, unsigned long, void *))dlsym(RTLD_NEXT, "ioctl");
+    }
+    int ret = real(fd, request, arg);
+    if (ret == -1 && errno == ENOTTY && (request == TIOCMGET || request == TIOCMSET))
+    {
+        if (request == TIOCMGET)
+        {
+            *(int *)arg = lines;
+        }
+        else
+        {
+            lines = *(int *)arg;
+        }
+        return 0;
+    }
+    return ret;
+}
