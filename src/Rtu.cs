@@ -129,6 +129,7 @@ namespace Communication
                                 // significant byte first on a little-endian host. Example: raw 00
                                 // 01 00 00 gives 65536 / 65535.0, about 1.00002.
                                 double data = BitConverter.ToInt32(dataTmp1, 0) / 65535.0;
+                                _oneFrameByte.AddRange(new ArraySegment<byte>(dataTmp, 0, 6));
                                 if (_parsing != null)
                                 {
 
