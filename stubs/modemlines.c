@@ -1,8 +1,7 @@
-/* Stand-in for a serial port's modem lines (DTR, RTS) on a pseudo-terminal, which has none.
-   Mono's SerialPort.Open reads and sets them with TIOCMGET and TIOCMSET, and a pseudo-terminal
-   answers ENOTTY. Preloaded (LD_PRELOAD), this ioctl calls the real one and, only when the device
-   refuses those two requests, keeps the lines in a variable and succeeds.
-   Build: cc -shared -fPIC -o stubs/modemlines.so stubs/modemlines.c -ldl */
+/* Stand-in for a serial port's modem lines (DTR, RTS), which a pseudo-terminal lacks: Mono's
+   SerialPort.Open gets and sets them with TIOCMGET and TIOCMSET, refused there with ENOTTY.
+   Preloaded by stubs/preload, this ioctl calls the real one and, only when the device refuses
+   those two, keeps the lines in a variable and succeeds. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
