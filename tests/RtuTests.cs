@@ -22,8 +22,8 @@ namespace Communication
         static readonly byte[] two = { 0xDA, 0x00, 0x02, 0x00, 0x00, 0xEE };
         readonly Process socat;
         readonly FileStream far;
-        readonly Rtu rtu;
-        readonly bool connected;
+        Rtu rtu;
+        bool connected;
         readonly ConcurrentQueue<double> values = new ConcurrentQueue<double>();
         readonly ConcurrentQueue<byte[]> frames = new ConcurrentQueue<byte[]>();
 
@@ -31,14 +31,12 @@ namespace Communication
         {
             Dispatcher dispatcher = null;
             ManualResetEvent ready = new ManualResetEvent(false);
-            Thread thread = new Thread(() =>
+            new Thread(() =>
             {
                 dispatcher = Dispatcher.CurrentDispatcher;
                 ready.Set();
                 Dispatcher.Run();
-            });
-            thread.IsBackground = true;
-            thread.Start();
+            }) { IsBackground = true }.Start();
             ready.WaitOne();
             return dispatcher;
         }
@@ -48,47 +46,34 @@ namespace Communication
             socat = Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + farPort);
             Assert.True(WaitFor(() => File.Exists(port) && File.Exists(farPort)));
             far = new FileStream(farPort, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
-            rtu = OnUi(() => Rtu.GetInstance(info));
+            OnUi(() => rtu = Rtu.GetInstance(info));
             rtu._parsing = (value, frame) =>
             {
                 frames.Enqueue(frame.ToArray());
                 values.Enqueue(value);
             };
-            connected = OnUi(rtu.Connect);
+            OnUi(() => connected = rtu.Connect());
         }
 
         public void Dispose()
         {
             OnUi(rtu.Close);
-            rtu._parsing = null;
-            rtu._receiveRateCall = null;
             rtu._serialInfo = info;
             far.Dispose();
             Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
             socat.WaitForExit();
         }
 
+        // Mono's Dispatcher.Invoke runs the frame on the calling thread, so BeginInvoke and wait.
         static void OnUi(Action call)
         {
-            OnUi(() =>
-            {
-                call();
-                return true;
-            });
-        }
-
-        // Mono's Dispatcher.Invoke runs the frame on the calling thread, so BeginInvoke and wait.
-        static T OnUi<T>(Func<T> call)
-        {
-            T result = default(T);
             ManualResetEvent done = new ManualResetEvent(false);
             ui.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                result = call();
+                call();
                 done.Set();
             }));
             Assert.True(done.WaitOne(15000));
-            return result;
         }
 
         static bool WaitFor(Func<bool> condition)
@@ -118,7 +103,8 @@ namespace Communication
             OnUi(rtu.Close);
             // Other data bits or parity are set here only: Mono fails to open a pseudo-terminal again after them.
             rtu._serialInfo = new SerialInfo { PortName = "missing", Bauds = 19200, DataBit = 7, StopBits = StopBits.Two, Parity = Parity.Even };
-            Assert.False(OnUi(rtu.Connect));
+            OnUi(() => connected = rtu.Connect());
+            Assert.False(connected);
             SerialPort serialPort = rtu._serialPort;
             Assert.Equal(new object[] { "missing", 19200, 7, StopBits.Two, Parity.Even },
                 new object[] { serialPort.PortName, serialPort.BaudRate, serialPort.DataBits, serialPort.StopBits, serialPort.Parity });
@@ -167,7 +153,8 @@ namespace Communication
             Thread.Sleep(500);
             Assert.Equal(new[] { 65536 / 65535.0 }, values);
 
-            Assert.True(OnUi(rtu.Connect));
+            OnUi(() => connected = rtu.Connect());
+            Assert.True(connected);
             Send(two);
             Assert.True(WaitFor(() => values.Contains(131072 / 65535.0)));
         }
