@@ -1,7 +1,6 @@
-/* Stand-in for a serial port's modem lines (DTR, RTS), which a pseudo-terminal lacks: Mono's
-   SerialPort.Open gets and sets them with TIOCMGET and TIOCMSET, refused there with ENOTTY.
-   Preloaded by stubs/preload, this ioctl calls the real one and, only when the device refuses
-   those two, keeps the lines in a variable and succeeds. */
+/* Stand-in for the modem lines (DTR, RTS) that Mono's SerialPort.Open gets and sets (TIOCMGET,
+   TIOCMSET) and a pseudo-terminal lacks. Preloaded by stubs/preload, this ioctl calls the real one,
+   and only when the device refuses those two with ENOTTY keeps the lines in a variable. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
