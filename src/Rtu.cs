@@ -78,15 +78,13 @@ namespace Communication
             {
                 if (_serialPort.IsOpen)
                 {
-                    _serialPort.Close();
+                    Close();
                 }
                 _serialPort.PortName  = _serialInfo.PortName;
                 _serialPort.BaudRate  = _serialInfo.Bauds;
                 _serialPort.DataBits  = _serialInfo.DataBit;
                 _serialPort.StopBits  = _serialInfo.StopBits;
                 _serialPort.Parity    = _serialInfo.Parity;
-                // A new reader thread is made on every Connect. Close should be called first so
-                // that two threads do not read the same port.
                 revThread             = new Thread(new ThreadStart(Readdata));
                 _serialPort.Open();
                 timer.Start();
@@ -163,13 +161,12 @@ namespace Communication
         {
             if (_serialPort.IsOpen)
             {
+                revThread.Abort();
+                revThread.Join();
                 _serialPort.Close();
                 timer.Stop();
                 _frameReceiveAll = 0;
                 _preFrameReceiveAll = 0;
-                // The counters are reset before the thread is aborted, so a frame that lands in
-                // between can still increment _frameReceiveAll.
-                revThread.Abort();
             }
         }
     }

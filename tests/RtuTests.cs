@@ -24,6 +24,7 @@ namespace Communication
         readonly FileStream far;
         Rtu rtu;
         bool connected;
+        Thread reader;
         readonly ConcurrentQueue<double> values = new ConcurrentQueue<double>();
         readonly ConcurrentQueue<byte[]> frames = new ConcurrentQueue<byte[]>();
 
@@ -51,6 +52,7 @@ namespace Communication
             {
                 frames.Enqueue(frame.ToArray());
                 values.Enqueue(value);
+                reader = Thread.CurrentThread;
             };
             OnUi(() => connected = rtu.Connect());
         }
@@ -99,6 +101,10 @@ namespace Communication
             Assert.True(connected && rtu._serialPort.IsOpen);
             Assert.Equal(port, rtu._serialPort.PortName);
             Assert.Same(rtu, Rtu.GetInstance(new SerialInfo { PortName = farPort }));
+            Send(one);
+            WaitFor(() => reader != null);
+            OnUi(() => connected = rtu.Connect());
+            Assert.True(connected && !reader.IsAlive);
 
             OnUi(rtu.Close);
             // Other data bits or parity are set here only: Mono fails to open a pseudo-terminal again after them.
