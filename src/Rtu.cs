@@ -108,37 +108,43 @@ namespace Communication
                     if (len >= 1)
                     {
                         recevCnt += len;
-                        byte[] dataTmp = new byte[len];
+                        byte[] dataTmp = new byte[_receiveCnt + len];
+                        Array.Copy(_frameRecvBuffer, dataTmp, _receiveCnt);
                         try
                         {
-                            _serialPort.Read(dataTmp, 0, len);
-                            // A read is decoded only when it begins with 0xDA and has 0xEE at
-                            // index 5. Bytes after index 5 in the same read are dropped, and so is
-                            // a frame split across two reads.
-                            if (dataTmp.Length >= 6 && dataTmp[0] == 0xDA && dataTmp[5] == 0xEE)
+                            _serialPort.Read(dataTmp, _receiveCnt, len);
+                            // A frame is sought at each byte; a partial one waits for the next read.
+                            Int32 index = 0;
+                            for (; dataTmp.Length - index >= 6; index++)
                             {
-                                byte[] dataTmp1 = new byte[4];
-                                dataTmp1[0] = dataTmp[4];
-                                dataTmp1[1] = dataTmp[3];
-                                dataTmp1[2] = dataTmp[2];
-                                dataTmp1[3] = dataTmp[1];
-                                // Bytes 1-4 are reversed into dataTmp1 before
-                                // BitConverter.ToInt32, so the frame carries the value most
-                                // significant byte first on a little-endian host. Example: raw 00
-                                // 01 00 00 gives 65536 / 65535.0, about 1.00002.
-                                double data = BitConverter.ToInt32(dataTmp1, 0) / 65535.0;
-                                _oneFrameByte.AddRange(new ArraySegment<byte>(dataTmp, 0, 6));
-                                if (_parsing != null)
+                                if (dataTmp[index] == 0xDA && dataTmp[index + 5] == 0xEE)
                                 {
+                                    byte[] dataTmp1 = new byte[4];
+                                    dataTmp1[0] = dataTmp[index + 4];
+                                    dataTmp1[1] = dataTmp[index + 3];
+                                    dataTmp1[2] = dataTmp[index + 2];
+                                    dataTmp1[3] = dataTmp[index + 1];
+                                    // Bytes 1-4 are reversed into dataTmp1 before
+                                    // BitConverter.ToInt32, so the frame carries the value most
+                                    // significant byte first on a little-endian host. Example: raw 00
+                                    // 01 00 00 gives 65536 / 65535.0, about 1.00002.
+                                    double data = BitConverter.ToInt32(dataTmp1, 0) / 65535.0;
+                                    _oneFrameByte.AddRange(new ArraySegment<byte>(dataTmp, index, 6));
+                                    if (_parsing != null)
+                                    {
 
-                                    // _oneFrameByte is passed as it stands and cleared right after
-                                    // the callback, so a handler that needs its contents must copy
-                                    // them before returning.
-                                    _parsing(data, _oneFrameByte);
+                                        // _oneFrameByte is passed as it stands and cleared right after
+                                        // the callback, so a handler that needs its contents must copy
+                                        // them before returning.
+                                        _parsing(data, _oneFrameByte);
+                                    }
+                                    _frameReceiveAll++;
+                                    _oneFrameByte.Clear();
+                                    index += 5;
                                 }
-                                _frameReceiveAll++;
-                                _oneFrameByte.Clear();
                             }
+                            _receiveCnt = dataTmp.Length - index;
+                            Array.Copy(dataTmp, index, _frameRecvBuffer, 0, _receiveCnt);
                         }
                         catch (TimeoutException)
                         {

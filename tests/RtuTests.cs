@@ -87,7 +87,7 @@ namespace Communication
             return condition();
         }
 
-        // Paced so that each write comes in a read of its own.
+        // Paced: each write comes in a read of its own.
         void Send(params byte[] bytes)
         {
             far.Write(bytes, 0, bytes.Length);
@@ -120,15 +120,14 @@ namespace Communication
         public void ReceivingDecodesWholeFramesAsBigEndianValuesWithTheirBytes()
         {
             Send(one);
-            Send(minusOne);
             Send(0x5A, 0x00, 0x01, 0x00, 0x00, 0xEE);
             Send(0xDA, 0x00, 0x01, 0x00, 0x00, 0x00);
-            Send(0xDA, 0x00, 0x01, 0x00, 0xEE);
-            Send(two);
-            WaitFor(() => rtu._frameReceiveAll >= 3);
-            Assert.Equal(new[] { 65536 / 65535.0, -1, 131072 / 65535.0 }, values);
-            Assert.Equal(3, rtu._frameReceiveAll);
-            Assert.Equal(new[] { one, minusOne, two }, frames);
+            Send(minusOne.Concat(two).Concat(one.Take(3)).ToArray());
+            Send(one.Skip(3).ToArray());
+            WaitFor(() => rtu._frameReceiveAll >= 4);
+            Assert.Equal(new[] { 65536 / 65535.0, -1, 131072 / 65535.0, 65536 / 65535.0 }, values);
+            Assert.Equal(4, rtu._frameReceiveAll);
+            Assert.Equal(new[] { one, minusOne, two, one }, frames);
         }
 
         [Fact]
