@@ -102,7 +102,7 @@ namespace Communication
             Int32 len = 0;
             while (true)
             {
-                if (_serialPort.IsOpen && Convert.ToBoolean(_serialPort.BytesToRead))
+                if (_serialPort.IsOpen && _serialPort.BytesToRead > 0)
                 {
                     len = _serialPort.BytesToRead;
                     if (len >= 1)
