@@ -30,14 +30,14 @@ namespace Communication
         /// 帧接收速率
         /// </summary>
         public Int32 _frameReceiveRate = 0;
-        private Int32 recevCnt = 0;
+        private Int32 readByteCnt = 0;
         DispatcherTimer timer;
 
-        private Thread revThread;
-        Rtu(SerialInfo _info)
+        private Thread readThread;
+        Rtu(SerialInfo info)
         {
             _serialPort = new SerialPort();
-            _serialInfo = _info;
+            _serialInfo = info;
             // A DispatcherTimer runs Tick on the dispatcher of the thread that built the instance,
             // so GetInstance should be called from the UI thread.
             timer = new DispatcherTimer();
@@ -85,11 +85,11 @@ namespace Communication
                 _serialPort.DataBits  = _serialInfo.DataBit;
                 _serialPort.StopBits  = _serialInfo.StopBits;
                 _serialPort.Parity    = _serialInfo.Parity;
-                revThread             = new Thread(new ThreadStart(Readdata));
+                readThread            = new Thread(new ThreadStart(ReadData));
                 _serialPort.Open();
                 timer.Start();
-                revThread.IsBackground = true;
-                revThread.Start();
+                readThread.IsBackground = true;
+                readThread.Start();
             }
             catch (Exception ex)
             {
@@ -97,7 +97,7 @@ namespace Communication
             }
             return ret;
         }
-        private void Readdata()
+        private void ReadData()
         {
             Int32 len = 0;
             while (true)
@@ -107,7 +107,7 @@ namespace Communication
                     len = _serialPort.BytesToRead;
                     if (len >= 1)
                     {
-                        recevCnt += len;
+                        readByteCnt += len;
                         byte[] dataTmp = new byte[_receiveCnt + len];
                         Array.Copy(_frameRecvBuffer, dataTmp, _receiveCnt);
                         try
@@ -119,16 +119,16 @@ namespace Communication
                             {
                                 if (dataTmp[index] == 0xDA && dataTmp[index + 5] == 0xEE)
                                 {
-                                    byte[] dataTmp1 = new byte[4];
-                                    dataTmp1[0] = dataTmp[index + 4];
-                                    dataTmp1[1] = dataTmp[index + 3];
-                                    dataTmp1[2] = dataTmp[index + 2];
-                                    dataTmp1[3] = dataTmp[index + 1];
-                                    // Bytes 1-4 are reversed into dataTmp1 before
+                                    byte[] valueBytes = new byte[4];
+                                    valueBytes[0] = dataTmp[index + 4];
+                                    valueBytes[1] = dataTmp[index + 3];
+                                    valueBytes[2] = dataTmp[index + 2];
+                                    valueBytes[3] = dataTmp[index + 1];
+                                    // Bytes 1-4 are reversed into valueBytes before
                                     // BitConverter.ToInt32, so the frame carries the value most
                                     // significant byte first on a little-endian host. Example: raw 00
                                     // 01 00 00 gives 65536 / 65535.0, about 1.00002.
-                                    double data = BitConverter.ToInt32(dataTmp1, 0) / 65535.0;
+                                    double data = BitConverter.ToInt32(valueBytes, 0) / 65535.0;
                                     _oneFrameByte.AddRange(new ArraySegment<byte>(dataTmp, index, 6));
                                     if (_parsing != null)
                                     {
@@ -150,9 +150,9 @@ namespace Communication
                         {
 
                         }
-                        if (recevCnt > 30000)
+                        if (readByteCnt > 30000)
                         {
-                            recevCnt = 0;
+                            readByteCnt = 0;
                         }
                     }
                 }
@@ -167,8 +167,8 @@ namespace Communication
         {
             if (_serialPort.IsOpen)
             {
-                revThread.Abort();
-                revThread.Join();
+                readThread.Abort();
+                readThread.Join();
                 _serialPort.Close();
                 timer.Stop();
                 _frameReceiveAll = 0;
